@@ -12,11 +12,11 @@ namespace EltaBex.Launcher;
 /// </summary>
 public static class AnimatedArtwork {
     public static readonly DependencyProperty NormalProperty = DependencyProperty.RegisterAttached(
-        nameof(Normal), typeof(ImageSequence), typeof(AnimatedArtwork),
+        "Normal", typeof(ImageSequence), typeof(AnimatedArtwork),
         new PropertyMetadata(null, Changed));
 
     public static readonly DependencyProperty HoverProperty = DependencyProperty.RegisterAttached(
-        nameof(Hover), typeof(ImageSequence), typeof(AnimatedArtwork), new PropertyMetadata(null, Changed));
+        "Hover", typeof(ImageSequence), typeof(AnimatedArtwork), new PropertyMetadata(null, Changed));
 
     private static readonly DependencyProperty StateProperty = DependencyProperty.RegisterAttached(
         "State", typeof(Playback), typeof(AnimatedArtwork));

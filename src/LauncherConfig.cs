@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text.Json;
 
-namespace EltaBex.Launcher;
+namespace EltaBex.Launcher.Services;
 
 public sealed class LauncherConfig
 {

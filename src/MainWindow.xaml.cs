@@ -625,8 +625,8 @@ public partial class MainWindow
         var item = layout[selected]; var area = LayoutStore.AreaFor(selected);
         // Size is kept between 1 and the space left in the item's area. For example, with an area
         // width of 900 and X = 850, width is capped at 50.
-        item.Width = Math.Clamp(item.Width + e.HorizontalChange, 1, area.Width - item.X);
-        item.Height = Math.Clamp(item.Height + e.VerticalChange, 1, area.Height - item.Y);
+        item.Width = Math.Clamp(item.Width + e.HorizontalChange, 1, area.Right - item.X);
+        item.Height = Math.Clamp(item.Height + e.VerticalChange, 1, area.Bottom - item.Y);
         ApplyLayout(); Highlight(); RefreshInspector();
     }
 

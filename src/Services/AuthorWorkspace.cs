@@ -8,7 +8,7 @@ public static class AuthorWorkspace
     [
         "background", "logo", "app-icon", "Play", "Play-hover", "Check", "Check-hover",
         "Cancel", "Cancel-hover", "Minimize", "Minimize-hover", "Close", "Close-hover",
-        .. LayoutStore.SocialButtons.SelectMany(b => new[] { b.Id, b.Id + "-hover" })
+        .. LayoutStore.SocialButtons.SelectMany(b => new[] { b.Key, b.Key + "-hover" })
     ];
 
     /// <summary>

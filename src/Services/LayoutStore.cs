@@ -11,7 +11,7 @@ public static class LayoutStore
 {
     public const double CanvasWidth = 900, CanvasHeight = 535;
     public const double LogoOverflow = 2048;
-    public static readonly (string Key, string Suffix, string Label)[] SocialButtons =
+    public static readonly (string Key, string LinkKey, string Label)[] SocialButtons =
     [
         ("Whatsapp", "whatsapp", "WhatsApp"), ("Discord", "discord", "Discord"),
         ("Facebook", "facebook", "Facebook"), ("Site", "site", "Site"),

@@ -1,5 +1,4 @@
 using EltaBex.Launcher;
-using EltaBex.Launcher.Models;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http.Json;

@@ -25,7 +25,7 @@ public static class PlayerPackage
         return path is null ? null : Read(path);
     });
 
-    private const int FooterLength = 8 + 32 + 17;
+    private const int FooterLength = 8 + 32 + 18;
     private const int MaxPayload = 256 * 1024 * 1024;
 
     public static EmbeddedPlayerData? Current => Cache.Value;

@@ -1,4 +1,4 @@
-namespace EltaBex.Project;
+namespace EltaBex.Launcher.Services;
 
 public sealed class EditorHistory<T> where T : class
 {

@@ -1,4 +1,4 @@
-namespace EltaBex.Project;
+namespace EltaBex.Launcher.Services;
 
 /// <summary>Seleção do layout: sempre existe um item principal.</summary>
 public sealed class LayoutSelection
