@@ -259,6 +259,10 @@ public partial class EditorWindow : Window
         if (ThemeAssets.Buttons.Contains(baseKey) && (ComponentBox.SelectedValue as string) == baseKey)
             UseImageBox.IsChecked = true;
         if (ThemeAssets.IsProgressImage(key)) UseImageBox.IsChecked = true;
+        // The host centres a new peak with zero offsets; the boxes follow, or the next Apply
+        // would send the old placement back.
+        if (ThemeAssets.IsProgressImage(key) && key.EndsWith("-peak") && PeakCenteredBox.IsChecked != true)
+        { PeakOffsetXBox.Text = PeakOffsetYBox.Text = "0"; PeakCenteredBox.IsChecked = true; }
         // A new logo selects the Logo component and makes it visible.
         if (key == "logo") { Select("Logo"); VisibleBox.IsChecked = true; }
         Feedback.Text = "Imagem aplicada à prévia. Clique em Salvar alterações para manter.";
