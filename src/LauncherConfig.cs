@@ -36,12 +36,12 @@ public sealed class LauncherConfig
                 // Latin-1 turns each byte into one char, so binary content decodes without error
                 // and the markers can be found.
                 using var reader = new StreamReader(stream, System.Text.Encoding.Latin1);
-                var marker = reader.ReadToEnd();
+                var tail = reader.ReadToEnd();
                 // The last start marker wins. With no end marker after it, loading falls through
                 // to the next source.
-                var start = marker.LastIndexOf("__L2CFG_START__", StringComparison.Ordinal);
-                var end = start < 0 ? -1 : marker.IndexOf("__L2CFG_END__", start + "__L2CFG_START__".Length, StringComparison.Ordinal);
-                if (end >= 0) json = marker[(start + "__L2CFG_START__".Length)..end].Trim();
+                var start = tail.LastIndexOf("__L2CFG_START__", StringComparison.Ordinal);
+                var end = start < 0 ? -1 : tail.IndexOf("__L2CFG_END__", start + "__L2CFG_START__".Length, StringComparison.Ordinal);
+                if (end >= 0) json = tail[(start + "__L2CFG_START__".Length)..end].Trim();
             }
         if (json is null && File.Exists(Path.Combine(ProjectDirectory, "launcher.json"))) json = File.ReadAllText(Path.Combine(ProjectDirectory, "launcher.json"));
         if (json is null)

@@ -17,29 +17,29 @@ public static class AuthorWorkspace
     /// </summary>
     public static void ImportNewest(string studioDirectory)
     {
-        string projects = Path.Combine(studioDirectory, "Projeto");
-        string marker = Path.Combine(projects, ".migrated-to-studio");
+        string project = Path.Combine(studioDirectory, "Projeto");
+        string marker = Path.Combine(project, ".migrated-to-studio");
         if (File.Exists(marker)) return;
         // The trailing separator is trimmed because otherwise GetParent returns the studio folder
         // itself.
         string parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(studioDirectory))?.FullName ?? studioDirectory;
-        string[] candidates = [projects,
+        string[] candidates = [project,
             Path.Combine(parent, "launcher-wpf", "release"),
             Path.Combine(parent, "launcher-wpf", "compilador")];
         string? source = candidates.Where(d => File.Exists(Path.Combine(d, "layout.json")))
             .OrderByDescending(VisualTime).FirstOrDefault();
-        Directory.CreateDirectory(projects);
-        if (source is not null && !Path.GetFullPath(source).Equals(Path.GetFullPath(projects), StringComparison.OrdinalIgnoreCase))
+        Directory.CreateDirectory(project);
+        if (source is not null && !Path.GetFullPath(source).Equals(Path.GetFullPath(project), StringComparison.OrdinalIgnoreCase))
         {
             // An existing project is backed up under a fresh folder before being overwritten.
-            if (File.Exists(Path.Combine(projects, "layout.json")))
+            if (File.Exists(Path.Combine(project, "layout.json")))
             {
                 string backup = Path.Combine(studioDirectory, "Backups", Guid.NewGuid().ToString("N"));
-                CopyVisual(projects, backup);
-                if (File.Exists(Path.Combine(projects, "launcher.json")))
-                    File.Copy(Path.Combine(projects, "launcher.json"), Path.Combine(backup, "launcher.json"));
+                CopyVisual(project, backup);
+                if (File.Exists(Path.Combine(project, "launcher.json")))
+                    File.Copy(Path.Combine(project, "launcher.json"), Path.Combine(backup, "launcher.json"));
             }
-            CopyVisual(source, projects);
+            CopyVisual(source, project);
         }
 
         // The config is chosen by its own timestamp, so it may come from a different folder than
@@ -48,7 +48,7 @@ public static class AuthorWorkspace
                                .Where(File.Exists)
                                .OrderByDescending(File.GetLastWriteTimeUtc)
                                .FirstOrDefault();
-        string targetConfig = Path.Combine(projects, "launcher.json");
+        string targetConfig = Path.Combine(project, "launcher.json");
         if (config is not null && !Path.GetFullPath(config).Equals(Path.GetFullPath(targetConfig), StringComparison.OrdinalIgnoreCase))
             File.Copy(config, targetConfig, overwrite: true);
         // Written last, so a failure earlier makes the import run again next time.

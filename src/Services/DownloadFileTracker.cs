@@ -90,12 +90,12 @@ public sealed class DownloadFileTracker
             // next slice.
             if (length - at < 30) break;
 
-            var method = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 4)..]);
-            var flags = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 8)..]);
+            var version = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 4)..]);
+            var method = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 8)..]);
             var nameLength = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(data[(at + 26)..]);
             // Treats the signature as a chance match unless the 16-bit fields at offsets 4 and 8
             // hold accepted values and the name length is 1 to 1024.
-            if (method is < 10 or > 63 || flags is not 0 and not 8 || nameLength == 0 || nameLength > 1024) continue;
+            if (version is < 10 or > 63 || method is not 0 and not 8 || nameLength == 0 || nameLength > 1024) continue;
             if (length - at < 30 + nameLength) break;
             var name = System.Text.Encoding.UTF8.GetString(data.Slice(at + 30, nameLength)).Replace('\\', '/');
             // Headers in the rescanned carry were already seen. Only positions after the last

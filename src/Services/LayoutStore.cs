@@ -36,7 +36,7 @@ public static class LayoutStore
 
     public static Dictionary<string, LayoutItem> Defaults()
     {
-        Dictionary<string, LayoutItem> d = new()
+        Dictionary<string, LayoutItem> layout = new()
         {
             ["Background"] = new() { X = 0, Y = 0, Width = CanvasWidth, Height = CanvasHeight, Layer = -10 },
             ["Logo"] = new() { X = 340, Y = 95, Width = 220, Height = 100, Layer = 5, Visible = false },
@@ -56,16 +56,16 @@ public static class LayoutStore
         };
         // These settings are applied to the Links row too, and the social buttons are copied from
         // that row, so they inherit this style.
-        foreach (string k in new[] { "Check", "Cancel", "Play", "Minimize", "Close", "Links" })
+        foreach (string key in new[] { "Check", "Cancel", "Play", "Minimize", "Close", "Links" })
         {
-            d[k].Alignment = "Center";
-            d[k].Background = "#C0201711";
-            d[k].BorderWidth = 1;
+            layout[key].Alignment = "Center";
+            layout[key].Background = "#C0201711";
+            layout[key].BorderWidth = 1;
         }
-        d["Speed"].Alignment = d["Counter"].Alignment = "Right";
+        layout["Speed"].Alignment = layout["Counter"].Alignment = "Right";
         // An empty set means all six social buttons are generated from the Links row.
-        AddSocialDefaults(d, new HashSet<string>());
-        return d;
+        AddSocialDefaults(layout, new HashSet<string>());
+        return layout;
     }
 
     private static void AddSocialDefaults(Dictionary<string, LayoutItem> items, ISet<string> existing)
@@ -76,7 +76,7 @@ public static class LayoutStore
         double buttonWidth = Math.Max(1, Math.Min(96, row.Width / 3 - 6));
         for (int index = 0; index < SocialButtons.Length; index++)
         {
-            (string key, string suffix, string fallback) = SocialButtons[index];
+            (string key, _, string label) = SocialButtons[index];
             if (existing.Contains(key)) continue;
             // A serialize round trip gives each button its own copy of the row's settings rather
             // than a shared reference.
@@ -89,7 +89,7 @@ public static class LayoutStore
             // Buttons 3 to 5 form a second row 6 px below the first: 298 + 36 = 334 with the
             // defaults.
             item.Y = Math.Clamp(row.Y + (index / 3) * (item.Height + 6), 0, CanvasHeight - item.Height);
-            item.Text = fallback;
+            item.Text = label;
             item.Visible = true;
             item.Enabled = true;
             items[key] = item;
@@ -100,10 +100,10 @@ public static class LayoutStore
     {
         Dictionary<string, LayoutItem> layout = Defaults();
         // Without a directory, the package text wins over the file on disk.
-        string? save = directory is null ? PlayerPackage.Text("layout.json") : null;
+        string? packaged = directory is null ? PlayerPackage.Text("layout.json") : null;
         string file = directory is null ? FilePath : Path.Combine(directory, "layout.json");
-        if (save is null && !File.Exists(file)) return layout;
-        string json = save ?? File.ReadAllText(file);
+        if (packaged is null && !File.Exists(file)) return layout;
+        string json = packaged ?? File.ReadAllText(file);
         using JsonDocument document = JsonDocument.Parse(json);
         Dictionary<string, LayoutItem> loaded = JsonSerializer.Deserialize<Dictionary<string, LayoutItem>>(json, LauncherConfig.JsonOptions)
             ?? throw new InvalidDataException("layout.json está vazio.");

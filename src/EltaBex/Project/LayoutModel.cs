@@ -40,8 +40,8 @@ public static class LayoutGroupMovement
         // The shared delta is limited by the tightest item. Example: area 0–100 with items at X=10
         // and X=50, both 20 wide, gives a range of −10 to 30. Math.Clamp throws if an item is
         // already out of its area and the minimum exceeds the maximum.
-        dx = Math.Clamp(dx, origins.Max(p => LayoutStore.AreaFor(p.Key).Item1 - p.Value.X), origins.Min(p => LayoutStore.AreaFor(p.Key).Item3 - p.Value.X - p.Value.Width));
-        dy = Math.Clamp(dy, origins.Max(p => LayoutStore.AreaFor(p.Key).Item2 - p.Value.Y), origins.Min(p => LayoutStore.AreaFor(p.Key).Item4 - p.Value.Y - p.Value.Height));
+        dx = Math.Clamp(dx, origins.Max(p => LayoutStore.AreaFor(p.Key).X - p.Value.X), origins.Min(p => LayoutStore.AreaFor(p.Key).Right - p.Value.X - p.Value.Width));
+        dy = Math.Clamp(dy, origins.Max(p => LayoutStore.AreaFor(p.Key).Y - p.Value.Y), origins.Min(p => LayoutStore.AreaFor(p.Key).Bottom - p.Value.Y - p.Value.Height));
         // Every item gets the same delta, so the group keeps its shape.
         foreach (var (key, origin) in origins) { layout[key].X = origin.X + dx; layout[key].Y = origin.Y + dy; }
     }
