@@ -46,15 +46,15 @@ public partial class BuilderWindow : Window
             catch (Exception ex) { e.Cancel = true; Status.Text = ex.Message; }
         };
     }
-    string df(string key) => config.Links.GetValueOrDefault(key, "");
+    string Link(string key) => config.Links.GetValueOrDefault(key, "");
 
     private void DisplayConfig()
     {
         TitleBox.Text = config.Launcher.Title; GameBox.Text = config.Game.ExecutableRelativePath;
         PatchEnabledBox.IsChecked = config.Patch.Enabled; AutoCheckBox.IsChecked = config.Patch.AutoCheckOnStartup;
         ManifestBox.Text = config.Patch.ManifestUrl; PackagesBox.Text = config.Patch.PackagesBaseUrl;
-        SiteBox.Text = df("site"); RegisterBox.Text = df("register"); DownloadBox.Text = df("download"); DiscordBox.Text = df("discord");
-        WhatsappBox.Text = df("whatsapp"); FacebookBox.Text = df("facebook");
+        SiteBox.Text = Link("site"); RegisterBox.Text = Link("register"); DownloadBox.Text = Link("download"); DiscordBox.Text = Link("discord");
+        WhatsappBox.Text = Link("whatsapp"); FacebookBox.Text = Link("facebook");
     }
     private void RefreshProjects()
     {
@@ -180,9 +180,9 @@ public partial class BuilderWindow : Window
         {
             // Validation and saving happen before the dialog. Output defaults to Jogadores under
             // BaseDirectory, not the studio directory.
-            var sourceProject = ReadConfig(); var chosenProject = Path.Combine(LauncherConfig.BaseDirectory, "Jogadores"); Directory.CreateDirectory(chosenProject);
+            var settings = ReadConfig(); var playersDirectory = Path.Combine(LauncherConfig.BaseDirectory, "Jogadores"); Directory.CreateDirectory(playersDirectory);
             var suggested = (ProjectBox.SelectedItem as StudioProject)?.SourceExe; var suggestedName = suggested is null ? "Launcher EltaBex.exe" : Path.GetFileName(suggested);
-            var dialog = new SaveFileDialog { Title = "Gerar EXE único dos jogadores", FileName = suggestedName, InitialDirectory = chosenProject, DefaultExt = ".exe", Filter = "Executável Windows|*.exe", OverwritePrompt = true };
+            var dialog = new SaveFileDialog { Title = "Gerar EXE único dos jogadores", FileName = suggestedName, InitialDirectory = playersDirectory, DefaultExt = ".exe", Filter = "Executável Windows|*.exe", OverwritePrompt = true };
             if (dialog.ShowDialog(this) != true) return;
             // building is set only after a target is chosen. The finally block re-enables the
             // controls on every path, including cancel.
@@ -190,8 +190,8 @@ public partial class BuilderWindow : Window
             Status.Text = "Compilando layout, imagens, ícone e configuração…";
             // An open preview compiles from its live state; otherwise the build uses the stored
             // layout and theme, based on the running executable.
-            if (preview is not null) await preview.CompileProjectAsync(dialog.FileName, sourceProject);
-            else await PlayerBuilder.BuildAsync(Environment.ProcessPath!, dialog.FileName, sourceProject, LayoutStore.Load(), new ThemeAssets(null));
+            if (preview is not null) await preview.CompileProjectAsync(dialog.FileName, settings);
+            else await PlayerBuilder.BuildAsync(Environment.ProcessPath!, dialog.FileName, settings, LayoutStore.Load(), new ThemeAssets(null));
             Status.Text = "Pronto. Envie somente este EXE: " + dialog.FileName;
         }
         catch (Exception ex) { Status.Text = "Não foi possível compilar: " + ex.Message; }

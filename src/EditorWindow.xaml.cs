@@ -397,7 +397,7 @@ public partial class EditorWindow : Window
             ProgressPeakWidth = Number(PeakWidthBox.Text), ProgressPeakHeight = Number(PeakHeightBox.Text),
             ProgressPeakVisible = PeakVisibleBox.IsChecked == true, ProgressPeakCentered = PeakCenteredBox.IsChecked == true };
         // The second argument is true only for the Logo or a free text.
-        Services.LayoutStore.Validate(item, ComponentBox.SelectedValue as string == "Logo" || ComponentBox.SelectedValue is string ct && Services.LayoutStore.IsCustomText(ct));
+        Services.LayoutStore.Validate(item, ComponentBox.SelectedValue as string == "Logo" || ComponentBox.SelectedValue is string key && Services.LayoutStore.IsCustomText(key));
         ApplyRequested?.Invoke(item); Feedback.Text = "Valores aplicados. Salve para usar na próxima abertura.";
         return true;
         }
