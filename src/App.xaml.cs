@@ -93,7 +93,7 @@ public partial class App : Application {
                 var snapshot = Array.IndexOf(e.Args, "--snapshot");
                 // Takes a snapshot only when a path follows the flag.
                 if (snapshot >= 0 && snapshot + 1 < e.Args.Length) {
-                    ((TextBlock)window.FindName("StatusText")).Text = "You may start the game";
+                    ((TextBlock)window.FindName("StatusText")).Text = PlayerText.Ready;
                     window.UpdateLayout();
                     var visual = (FrameworkElement)window.Content!;
                     var image = new System.Windows.Media.Imaging.RenderTargetBitmap(

@@ -144,7 +144,7 @@ public partial class MainWindow
         InitializeComponent();
         this.config = config;
         this.preview = preview;
-        if (PlayerPackage.IsPlayer) StatusText.Text = "You may start the game";
+        if (PlayerPackage.IsPlayer) StatusText.Text = PlayerText.Ready;
         Title = config.Launcher.Title;
         Width = config.Launcher.Width;
         Height = config.Launcher.Height;
@@ -288,7 +288,7 @@ public partial class MainWindow
         if (double.IsNaN(top)) top = 0;
         // The base design area is 900×535, and Min keeps the aspect ratio. For example, a
         // 1350×1070 config gives a scale of 1.5.
-        var scale = Math.Min(config.Launcher.Width / 900d, config.Launcher.Height / 535d);
+        var scale = Math.Min(config.Launcher.Width / LayoutStore.CanvasWidth, config.Launcher.Height / LayoutStore.CanvasHeight);
         // Surface is shifted by the content origin so items at negative coordinates still fall
         // inside Workspace.
         Canvas.SetLeft(Surface, -content.X);
@@ -378,7 +378,7 @@ public partial class MainWindow
             // Task.Run keeps the patch work off the UI thread.
             var result = await Task.Run(() => new PatchService(client, null).RunAsync(config.Patch, LauncherConfig.BaseDirectory, progress, cancellation.Token));
             updateCompleted = true;
-            StatusText.Text = "You may start the game";
+            StatusText.Text = PlayerText.Ready;
             FileBar.Value = TotalBar.Value = 100;
             if (result.DownloadedPacks == 0) CounterText.Text = string.Empty;
         } catch (OperationCanceledException) { StatusText.Text = "Update canceled"; }
@@ -406,7 +406,7 @@ public partial class MainWindow
     void OnPlay(object sender, RoutedEventArgs e)
     {
         if (busy || EditMode) return;
-        if (preview) { StatusText.Text = "You may start the game"; return; }
+        if (preview) { StatusText.Text = PlayerText.Ready; return; }
         // The launcher closes only after the game launch call returns without throwing.
         try { config.LaunchGame(); Close(); }
         catch (Exception exception) { StatusText.Text = exception.Message; MessageBox.Show(this, exception.Message, "Abrir jogo"); }
@@ -519,7 +519,7 @@ public partial class MainWindow
             var height = selected == "FileProgress" ? 26d : 30d;
             // Keeps the bar inside the 535-high base area. For example, at Y = 520 the height
             // becomes 15.
-            item.Height = Math.Min(height, 535 - item.Y);
+            item.Height = Math.Min(height, LayoutStore.CanvasHeight - item.Y);
             // Reapplying the built-in style restores its intended shape after any manual peak nudging
             item.ProgressPeakOffsetX = item.ProgressPeakOffsetY = 0;
             item.ProgressPeakWidth = item.ProgressPeakHeight = 0;

@@ -7,7 +7,7 @@ public static class LayoutViewport
     public static LayoutBounds Measure(IReadOnlyDictionary<string, LayoutItem> layout, bool editing)
     {
         // The bounds start at the canvas and only ever grow.
-        double left = 0, top = 0, right = 900, bottom = 535;
+        double left = 0, top = 0, right = LayoutStore.CanvasWidth, bottom = LayoutStore.CanvasHeight;
         foreach ((string key, LayoutItem item) in layout.Where(p => p.Key == "Logo" || LayoutStore.IsCustomText(p.Key)))
         {
             // While editing, hidden and disabled items still count so they can be reached.
