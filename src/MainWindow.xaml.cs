@@ -210,7 +210,7 @@ public partial class MainWindow
             var normal = theme.GetSequence(name) ?? ImageSequence.Still(asset);
             // With no hover art, the hover sequence is the normal one, so animatedHover is never
             // null below.
-            var animatedHover = theme.GetSequence(name + "-hover") ?? (ImageSequence?) (hover == null ? normal : ImageSequence.Still(hover));
+            var animatedHover = theme.GetSequence(name + "-hover") ?? (hover == null ? normal : ImageSequence.Still(hover));
             var animated = normal.Frames.Count > 1 || animatedHover!.Frames.Count > 1;
             if (animated) {
                 image.SetValue(AnimatedArtwork.NormalProperty, normal);
@@ -252,8 +252,8 @@ public partial class MainWindow
             // The logo and custom texts take clicks only in edit mode, so at runtime clicks pass
             // through them to what lies beneath.
             if (key == "Logo" || LayoutStore.IsCustomText(key)) border.IsHitTestVisible = EditMode;
-            if ((border.Child as Button) is { } button) button.Content = item.Text;
-            if ((key is "FileLabel" or "TotalLabel" || LayoutStore.IsCustomText(key)) && (border.Child as TextBlock) is { } text) text.Text = item.Text;
+            if (border.Child is Button button) button.Content = item.Text;
+            if ((key is "FileLabel" or "TotalLabel" || LayoutStore.IsCustomText(key)) && border.Child is TextBlock text) text.Text = item.Text;
         }
         UpdateWorkspaceBounds();
         ApplyProgressArtwork();

@@ -32,8 +32,7 @@ public sealed class ThemeAssets
             {
                 // Strips "theme/" (6 chars) and the 4-char extension: "theme/Play-hover.png"
                 // becomes "Play-hover". With a player package loaded, nothing is read from disk.
-                string key = entry.Key[6..];
-                SetImage(key[..^4], ImageSequence.Decode(entry.Value));
+                SetImage(entry.Key[6..^4], ImageSequence.Decode(entry.Value));
             }
             return;
         }

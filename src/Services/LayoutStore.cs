@@ -137,7 +137,7 @@ public static class LayoutStore
         if (item is null || !double.IsFinite(item.X) || !double.IsFinite(item.Y) || !double.IsFinite(item.Width) || !double.IsFinite(item.Height) ||
             item.X < area.X || item.Y < area.Y || item.Width < 1 || item.Height < 1 ||
             item.X + item.Width > area.Right || item.Y + item.Height > area.Bottom)
-            throw new InvalidDataException((allowOutside ? "Logos e textos livres aceitam até 2048 px além de cada lado da arte, com tamanho mínimo de 1 × 1." : "O componente deve ficar dentro da área de 900 × 535, com tamanho mínimo de 1 × 1."));
+            throw new InvalidDataException(allowOutside ? "Logos e textos livres aceitam até 2048 px além de cada lado da arte, com tamanho mínimo de 1 × 1." : "O componente deve ficar dentro da área de 900 × 535, com tamanho mínimo de 1 × 1.");
         foreach (string? color in new[] { item.Foreground, item.Background, item.BorderColor, item.HoverColor })
             ValidateColor(color);
         if (!double.IsFinite(item.ProgressPeakOffsetX) || !double.IsFinite(item.ProgressPeakOffsetY) ||
